@@ -71,7 +71,7 @@ namespace com.sap.nw.nwbc.processagent.contract
         [OperationContract(IsOneWay = true)]
         void SyncData(int procId, string serviceId, DataSource dataSource);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "ConfigPropertyChangedCallback")]
         void ConfigPropertyChanged(int procId, int propertyId, string sNewValue);
 
         /// <summary>

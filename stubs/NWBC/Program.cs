@@ -5,6 +5,7 @@ using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.processagent.contract;
 using com.sap.nw.nwbc.processagent.utils;
 using com.sap.nw.nwbc.remoting.implementation;
+using com.sap.nw.nwbc.stubs.loopback;
 using System;
 using System.Diagnostics;
 using System.ServiceModel;
@@ -27,8 +28,7 @@ namespace com.sap.nw.nwbc.stubs
         public static void Main()
         {
             var client = new Program();
-            var binding = new NetTcpBinding(SecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue };
-            var agent = new DuplexChannelFactory<IAgentService>(new InstanceContext(client), binding, "net.tcp://localhost:47110/processagent").CreateChannel();
+            var agent = Loopback.Connect<IAgentService>(client);
             var procId = AgentUtil.GetCurrentProcessId();
             Console.WriteLine($"NWBC stand-in, process id {procId}");
 

@@ -3,7 +3,8 @@
 // channel first, and while a client's session is idle that is the service's own receive loop, which
 // drops it: the callback then waits forever. The binding element <replyRouting/> wraps the tcp
 // session channels of the agent's listener and hands each message that answers a request
-// (RelatesTo set) to the waiting callback and every other message to the receive loop.
+// (RelatesTo set) to the waiting callback and every other message to the receive loop. It also
+// accepts the clients that Mono's tcp listener would leave waiting (RoutingListener.Accept).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,6 +16,36 @@ using System.Threading.Tasks;
 
 namespace com.sap.nw.nwbc.stubs.loopback
 {
+    /// <summary>
+    /// The clients' side of the run-here endpoint.
+    /// </summary>
+    public static class Loopback
+    {
+        public const string Address = "net.tcp://localhost:47110/processagent";
+
+        /// <summary>
+        /// Opens a duplex channel to the endpoint, on a pool thread: a channel that Mono opens inside
+        /// a synchronization context such as xunit's loses the reply to a call that waits for the
+        /// two-way callbacks of other clients in the same process. Mono's tcp listener now and then
+        /// leaves a new client unanswered, and Mono's open then waits for good: after 5 s that
+        /// client gives way to a new one.
+        /// </summary>
+        public static TChannel Connect<TChannel>(object callback)
+        {
+            while (true)
+            {
+                var binding = new NetTcpBinding(SecurityMode.None) { ReceiveTimeout = TimeSpan.MaxValue };
+                var factory = new DuplexChannelFactory<TChannel>(new InstanceContext(callback), binding, Address);
+                var channel = factory.CreateChannel();
+                if (Task.Run(() => ((ICommunicationObject)channel).Open()).Wait(5000))
+                {
+                    return channel;
+                }
+                factory.Abort();
+            }
+        }
+    }
+
     public class ReplyRoutingElement : BindingElementExtensionElement
     {
         public override Type BindingElementType => typeof(ReplyRoutingBindingElement);
@@ -52,7 +83,7 @@ namespace com.sap.nw.nwbc.stubs.loopback
     }
 
     /// <summary>
-    /// Passes everything to the tcp listener and wraps the channels that it accepts.
+    /// Passes everything to the tcp listener, accepting in short waits, and wraps the channels that it accepts.
     /// </summary>
     internal class RoutingListener : IChannelListener<IDuplexSessionChannel>
     {
@@ -63,13 +94,29 @@ namespace com.sap.nw.nwbc.stubs.loopback
             _inner = inner;
         }
 
-        private static IDuplexSessionChannel Wrap(IDuplexSessionChannel channel) => channel == null ? null : new RoutingChannel(channel);
+        /// <summary>
+        /// Mono's tcp listener misses the wake-up for a client that connects just as it starts to
+        /// wait, and then waits for the next client while that one waits for its answer. Waits of a
+        /// second each pick up such a client from the listener's queue.
+        /// </summary>
+        private IDuplexSessionChannel Accept(TimeSpan timeout)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                var channel = _inner.AcceptChannel(TimeSpan.FromSeconds(1));
+                if (channel != null || _inner.State != CommunicationState.Opened || watch.Elapsed >= timeout)
+                {
+                    return channel == null ? null : new RoutingChannel(channel);
+                }
+            }
+        }
 
-        public IDuplexSessionChannel AcceptChannel() => Wrap(_inner.AcceptChannel());
-        public IDuplexSessionChannel AcceptChannel(TimeSpan timeout) => Wrap(_inner.AcceptChannel(timeout));
-        public IAsyncResult BeginAcceptChannel(AsyncCallback callback, object state) => _inner.BeginAcceptChannel(callback, state);
-        public IAsyncResult BeginAcceptChannel(TimeSpan timeout, AsyncCallback callback, object state) => _inner.BeginAcceptChannel(timeout, callback, state);
-        public IDuplexSessionChannel EndAcceptChannel(IAsyncResult result) => Wrap(_inner.EndAcceptChannel(result));
+        public IDuplexSessionChannel AcceptChannel() => Accept(TimeSpan.MaxValue);
+        public IDuplexSessionChannel AcceptChannel(TimeSpan timeout) => Accept(timeout);
+        public IAsyncResult BeginAcceptChannel(AsyncCallback callback, object state) => Apm.Begin(AcceptChannel, callback, state);
+        public IAsyncResult BeginAcceptChannel(TimeSpan timeout, AsyncCallback callback, object state) => Apm.Begin(() => Accept(timeout), callback, state);
+        public IDuplexSessionChannel EndAcceptChannel(IAsyncResult result) => Apm.End<IDuplexSessionChannel>(result);
         public Uri Uri => _inner.Uri;
         public T GetProperty<T>() where T : class => _inner.GetProperty<T>();
         public bool WaitForChannel(TimeSpan timeout) => _inner.WaitForChannel(timeout);

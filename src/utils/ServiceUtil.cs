@@ -7,18 +7,19 @@ namespace com.sap.nw.nwbc.processagent.utils
     public class ServiceUtil
     {
         /// <summary>
-        /// Agents in different sessions of one machine share this single pipe name.
+        /// Agents in different sessions of one machine share this single pipe name, so the binding
+        /// authenticates every caller.
         /// </summary>
         public static string ServiceBaseAddress = "net.pipe://localhost/sapbcprocessagent";
 
         /// <summary>
-        /// Builds a named-pipe binding with no transport security and with every timeout and reader
-        /// quota at its maximum, so long-lived sessions do not time out and large messages are not
-        /// rejected.
+        /// Builds a named-pipe binding with Windows transport security and with every timeout and
+        /// reader quota at its maximum, so long-lived sessions do not time out and large messages
+        /// are not rejected.
         /// </summary>
         public static Binding AgentBinding()
         {
-            var namedPipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+            var namedPipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport)
             {
                 ReceiveTimeout = TimeSpan.MaxValue,
                 SendTimeout = TimeSpan.MaxValue,

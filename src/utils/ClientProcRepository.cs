@@ -8,8 +8,8 @@ namespace com.sap.nw.nwbc.processagent.utils
 {
     /// <summary>
     /// Tracks registered client processes by process ID, with their shell windows, active flag and
-    /// current connection. The dictionary is not locked, and the Exited handler runs on a
-    /// thread-pool thread, so calls may overlap.
+    /// current connection. The Exited handler runs on a thread-pool thread, so every access to the
+    /// dictionary takes its lock.
     /// </summary>
     public class ClientProcRepository
     {
@@ -34,6 +34,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool Add(int procId)
         {
             using (new Footprint())
+            lock (_processDictionary)
             {
                 try
                 {
@@ -97,6 +98,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool Remove(int procId)
         {
             using (new Footprint())
+            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -118,6 +120,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool AddWindow(int procId, IntPtr wndHandle)
         {
             using (new Footprint())
+            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -137,6 +140,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool RemoveWindow(int procId, IntPtr wndHandle)
         {
             using (new Footprint())
+            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -161,6 +165,7 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool UpdateConnection(int procId, ConnectionData connectionData)
         {
             using (new Footprint())
+            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -243,6 +248,7 @@ namespace com.sap.nw.nwbc.processagent.utils
             // client ID here, because a process named "NWBC" cannot have ID 0.
             get
             {
+                lock (_processDictionary)
                 foreach (var process in _processDictionary.Values)
                 {
                     if (process.IsActive)
@@ -257,6 +263,7 @@ namespace com.sap.nw.nwbc.processagent.utils
             set
             {
                 var procId = value;
+                lock (_processDictionary)
                 foreach (var process in _processDictionary.Values)
                 {
                     process.IsActive = process.ProcessId == procId;

@@ -364,8 +364,17 @@ namespace com.sap.nw.nwbc.processagent
                         if (clientChannel != null)
                         {
                             // This is a blocking callback, so each client is asked one after
-                            // another and a slow client delays the answer.
-                            var success = clientChannel.TryExecStartupCmd(procId, startupCmd, type);
+                            // another and a slow client delays the answer. A client that fails to
+                            // answer is passed over.
+                            var success = false;
+                            try
+                            {
+                                success = clientChannel.TryExecStartupCmd(procId, startupCmd, type);
+                            }
+                            catch (Exception ex)
+                            {
+                                WriteTrace($"[SERVICE] Exception occured in TryExecStartupCmd of NWBC process with ID {client} => " + ex.Message);
+                            }
                             if (success)
                             {
                                 WriteTrace($"[SERVICE] The external startupCmd was successfully handled by NWBC process with ID {client}. We can return true to the caller process and finish this call.");

@@ -105,6 +105,7 @@ namespace com.sap.nw.nwbc.processagent.tests
         public readonly IAgentService Agent;
         public readonly int Pid;
         public string AcceptedCmd;
+        public string FailingCmd;
         private readonly Process _nwbc;
         private readonly List<string> _callbacks = new List<string>();
 
@@ -178,6 +179,11 @@ namespace com.sap.nw.nwbc.processagent.tests
         public bool TryExecStartupCmd(int procId, string startupCmd, StartupType type)
         {
             Add($"TryExecStartupCmd {procId} {startupCmd} {type}");
+            if (startupCmd == FailingCmd)
+            {
+                // Its channel fails while it is asked, as when the client process ends.
+                ((ICommunicationObject)Agent).Abort();
+            }
             return startupCmd == AcceptedCmd;
         }
     }

@@ -197,6 +197,16 @@ namespace com.sap.nw.nwbc.processagent.tests
                 Assert.False(declining.Agent.DispatchExtStartup(declining.Pid, "open-c", StartupType.Url));
                 Assert.All(new[] { declining, accepting, alsoAccepting }, client => Assert.Contains($"TryExecStartupCmd {declining.Pid} open-c Url", client.Callbacks));
             }
+
+            // A client that fails to answer is passed over: whichever of the two is asked first,
+            // the other is asked too.
+            using (var failing = new TestClient { FailingCmd = "open-d" })
+            using (var alsoFailing = new TestClient { FailingCmd = "open-d" })
+            using (var caller = new TestClient(register: false))
+            {
+                Assert.False(caller.Agent.DispatchExtStartup(caller.Pid, "open-d", StartupType.Url));
+                Assert.All(new[] { failing, alsoFailing }, client => Assert.Contains($"TryExecStartupCmd {caller.Pid} open-d Url", client.Callbacks));
+            }
         }
 
         [Fact]

@@ -5,16 +5,16 @@ using TraceLevel = System.Diagnostics.TraceLevel;
 namespace com.sap.nw.nwbc.processagent.utils
 {
     /// <summary>
-    /// Lazy singleton. Two threads hitting the first access at the same time can each create an
-    /// instance, and a NotifyLogChanged subscription on the discarded one would be lost.
+    /// Singleton, created with the class, so every thread gets the same instance and no
+    /// NotifyLogChanged subscription is lost.
     /// </summary>
     public class LogProvider
     {
-        private static volatile LogProvider _instance;
+        private static readonly LogProvider _instance = new LogProvider();
 
         public Action<string> NotifyLogChanged;
 
-        public static LogProvider Instance => _instance ?? (_instance = new LogProvider());
+        public static LogProvider Instance => _instance;
 
         private LogProvider() { }
 

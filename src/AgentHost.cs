@@ -18,6 +18,7 @@ namespace com.sap.nw.nwbc.processagent
     public class AgentHost : Form
     {
         private readonly AgentService _agentService;
+        private ServiceHost _host;
         private System.ComponentModel.IContainer components;
         private RichTextBox logBox;
         #region Constructor ...
@@ -67,7 +68,7 @@ namespace com.sap.nw.nwbc.processagent
                     var serviceEndpointBaseAddress = ServiceUtil.ServiceBaseAddress + processAgentId;
                     LogProvider.Instance.WriteToLog($"[HOST] Add new service endpoint on base address: {serviceEndpointBaseAddress}", TraceLevel.Verbose);
 
-                    var _host = new ServiceHost(_agentService);
+                    _host = new ServiceHost(_agentService);
                     _host.AddServiceEndpoint(typeof(IAgentService), ServiceUtil.AgentBinding(), serviceEndpointBaseAddress);
 
                     _host.Opened += (e, t) =>
@@ -163,6 +164,10 @@ namespace com.sap.nw.nwbc.processagent
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                _host?.Abort();
             }
             base.Dispose(disposing);
         }

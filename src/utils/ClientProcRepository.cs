@@ -60,6 +60,7 @@ namespace com.sap.nw.nwbc.processagent.utils
                                 string.Format(
                                     "New process with ID = {0} and name = {1} is not allowed to be registered. We block this process.",
                                     procId, procData.NwbcProcess.ProcessName), TraceLevel.Warning);
+                            procData.NwbcProcess.Dispose();
                             return false;
                         }
 
@@ -284,6 +285,7 @@ namespace com.sap.nw.nwbc.processagent.utils
             LogProvider.WriteTrace("Nwbc process with ID " + proc.Id + " has exited");
             this.Remove(proc.Id);
             ProcExited?.Invoke(proc.Id);
+            proc.Dispose();
         }
 
         /// <summary>

@@ -245,12 +245,19 @@ namespace com.sap.nw.nwbc.processagent
                     lock (_listOfClientChannels)
                     foreach (var client in _listOfClientChannels.Keys)
                     {
-                        // Clients whose channel is not Opened are skipped by GetClientChannel, so
-                        // this loop never fails on a closed client.
+                        // Clients whose channel is not Opened are skipped by GetClientChannel; a
+                        // client that still looks open but fails is passed over.
                         if ((client != procId) || toSender)
                         {
                             WriteTrace($"[SERVICE] >>>>>>>>>>>>>>>>>>>> Send SyncData to BC process with ID {client} >>>>>>>>>>>>>>>>>>>>");
-                            GetClientChannel(client)?.SyncData(client, serviceId, dataSource);
+                            try
+                            {
+                                GetClientChannel(client)?.SyncData(client, serviceId, dataSource);
+                            }
+                            catch (Exception ex)
+                            {
+                                WriteTrace($"Exception occured in SyncData of BC process with ID {client} => " + ex.Message);
+                            }
                         }
                     }
                 }
@@ -280,7 +287,14 @@ namespace com.sap.nw.nwbc.processagent
                     if (client != procId)
                     {
                         WriteTrace($"[SERVICE] >>>>>>>>>>>>>>>>>>>> Send ConfigPropertyChanged to BC process with ID {client} >>>>>>>>>>>>>>>>>>>>");
-                        GetClientChannel(client)?.ConfigPropertyChanged(procId, propertyId, value);
+                        try
+                        {
+                            GetClientChannel(client)?.ConfigPropertyChanged(procId, propertyId, value);
+                        }
+                        catch (Exception ex)
+                        {
+                            WriteTrace($"Exception occured in ConfigPropertyChanged of BC process with ID {client} => " + ex.Message);
+                        }
                     }
                 }
             }
@@ -427,8 +441,9 @@ namespace com.sap.nw.nwbc.processagent
                 // can register and cancel it.
                 ProcAgentUi.Thread.BeginRun(delegate (TaskState state, object[] data)
                 {
-                    // First let's make sure the caller doesn't want to clear any files.
-                    if (_clearFilesOnExit != null && _clearFilesOnExit.Count > 0)
+                    // First let's make sure the caller doesn't want to clear any files, unless a
+                    // new client registered in the meantime and still uses them.
+                    if (_procRepository.ProcessCount == 0 && _clearFilesOnExit != null && _clearFilesOnExit.Count > 0)
                     {
                         // Clear the trace and cache files recurring to the caller request
                         foreach (var entry in _clearFilesOnExit)

@@ -37,8 +37,7 @@ namespace com.sap.nw.nwbc.processagent
         private readonly List<DataSource> _clearFilesOnExit;
         /// <summary>
         /// Maps a client PID to the operation context of its RegisterProcess call. Callbacks to
-        /// that client are later taken from this stored context. A client's exit removes its entry
-        /// on a thread-pool thread, so every access takes the map's lock.
+        /// that client are later taken from this stored context.
         /// </summary>
         private readonly Dictionary<int, OperationContext> _listOfClientChannels;
 
@@ -74,8 +73,7 @@ namespace com.sap.nw.nwbc.processagent
 
                     // OperationContext.Current is only valid during this call, so a reference to
                     // it is kept for later callbacks.
-                    lock (_listOfClientChannels)
-                        _listOfClientChannels.Add(procId, OperationContext.Current);
+                    _listOfClientChannels.Add(procId, OperationContext.Current);
 
                     // To inform the BC process that the call was handled
                     GetClientChannel(procId)?.CommandReceived(procId, "RegisterProcess");
@@ -242,7 +240,6 @@ namespace com.sap.nw.nwbc.processagent
                 if (dataSource != 0)
                 {
                     // Loop through all the existing registered processes and send the SyncData callback call
-                    lock (_listOfClientChannels)
                     foreach (var client in _listOfClientChannels.Keys)
                     {
                         // Clients whose channel is not Opened are skipped by GetClientChannel; a
@@ -279,7 +276,6 @@ namespace com.sap.nw.nwbc.processagent
                 WriteTrace($"ConfigPropertyChanged(propertyId={(CfgEnums)propertyId}, newValue={value})");
 
                 // Loop through all the existing registered processes and send the ConfigPropertyChanged callback call
-                lock (_listOfClientChannels)
                 foreach (var client in _listOfClientChannels.Keys)
                 {
                     // The change is never echoed to its originator. The originating procId is
@@ -369,7 +365,6 @@ namespace com.sap.nw.nwbc.processagent
                     WriteTrace($"[CLIENT PID:{procId}] <<<<<<<<<<<<<<<<<<<< DispatchExtStartup received <<<<<<<<<<<<<<<<<<<<");
 
                     // Loop through all the existing registered processes and send the TryExecStartupCmd callback call
-                    lock (_listOfClientChannels)
                     foreach (var client in _listOfClientChannels.Keys)
                     {
                         WriteTrace($"[SERVICE] >>>>>>>>>>>>>>>>>>>> Send TryExecStartupCmd to BC process with ID {client} >>>>>>>>>>>>>>>>>>>>");
@@ -420,7 +415,6 @@ namespace com.sap.nw.nwbc.processagent
         private void OnProcExited(int procId)
         {
             // Cleaning up of OperationContext Dictionary
-            lock (_listOfClientChannels)
             if (_listOfClientChannels.ContainsKey(procId))
             {
                 // The channel is removed first so that no relay loop tries to call back into the
@@ -501,7 +495,6 @@ namespace com.sap.nw.nwbc.processagent
         /// </summary>
         private IClientCallback GetClientChannel(int procId)
         {
-            lock (_listOfClientChannels)
             if (_listOfClientChannels.ContainsKey(procId))
             {
                 var commState = _listOfClientChannels[procId].Channel.State;

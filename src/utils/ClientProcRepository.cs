@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.uiutil.api;
 
 namespace com.sap.nw.nwbc.processagent.utils
 {
     /// <summary>
     /// Tracks registered client processes by process ID, with their shell windows, active flag and
-    /// current connection. The Exited handler runs on a thread-pool thread, so every access to the
-    /// dictionary takes its lock.
+    /// current connection. The dictionary is not locked: it is used on the agent thread, which
+    /// runs the service calls, and the Exited handler hands its work to that thread.
     /// </summary>
     public class ClientProcRepository
     {
@@ -34,7 +35,6 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool Add(int procId)
         {
             using (new Footprint())
-            lock (_processDictionary)
             {
                 try
                 {
@@ -99,7 +99,6 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool Remove(int procId)
         {
             using (new Footprint())
-            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -121,7 +120,6 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool AddWindow(int procId, IntPtr wndHandle)
         {
             using (new Footprint())
-            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -141,7 +139,6 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool RemoveWindow(int procId, IntPtr wndHandle)
         {
             using (new Footprint())
-            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -166,7 +163,6 @@ namespace com.sap.nw.nwbc.processagent.utils
         public bool UpdateConnection(int procId, ConnectionData connectionData)
         {
             using (new Footprint())
-            lock (_processDictionary)
             {
                 if (_processDictionary.ContainsKey(procId) && procId >= 0)
                 {
@@ -249,7 +245,6 @@ namespace com.sap.nw.nwbc.processagent.utils
             // client ID here, because a process named "NWBC" cannot have ID 0.
             get
             {
-                lock (_processDictionary)
                 foreach (var process in _processDictionary.Values)
                 {
                     if (process.IsActive)
@@ -264,7 +259,6 @@ namespace com.sap.nw.nwbc.processagent.utils
             set
             {
                 var procId = value;
-                lock (_processDictionary)
                 foreach (var process in _processDictionary.Values)
                 {
                     process.IsActive = process.ProcessId == procId;
@@ -276,16 +270,19 @@ namespace com.sap.nw.nwbc.processagent.utils
         public int ProcessCount => _processDictionary.Count;
 
         /// <summary>
-        /// Runs on a thread-pool thread when the process ends. It removes the entry first, so
-        /// ProcExited subscribers see the smaller count.
+        /// Raised on a thread-pool thread when the process ends, and run on the agent thread. It
+        /// removes the entry first, so ProcExited subscribers see the smaller count.
         /// </summary>
         private void OnNwbcProcessExited(object sender, EventArgs e)
         {
             var proc = (Process)sender;
-            LogProvider.WriteTrace("Nwbc process with ID " + proc.Id + " has exited");
-            this.Remove(proc.Id);
-            ProcExited?.Invoke(proc.Id);
-            proc.Dispose();
+            ProcAgentUi.Thread.BeginRun(delegate (TaskState state, object[] data)
+            {
+                LogProvider.WriteTrace("Nwbc process with ID " + proc.Id + " has exited");
+                this.Remove(proc.Id);
+                ProcExited?.Invoke(proc.Id);
+                proc.Dispose();
+            }, 0, "A registered NWBC process has exited; the agent thread removes it.");
         }
 
         /// <summary>

@@ -4,10 +4,8 @@ using com.sap.nw.nwbc.settings;
 using com.sap.nw.nwbc.util.trace;
 using System;
 using System.Diagnostics;
-using System.Drawing;
 using System.ServiceModel;
 using System.Windows.Forms;
-using static com.sap.nw.nwbc.util.trace.Footprint;
 using static com.sap.nw.nwbc.util.trace.Log;
 
 namespace com.sap.nw.nwbc.processagent
@@ -61,7 +59,7 @@ namespace com.sap.nw.nwbc.processagent
                 // the endpoint is ServiceBaseAddress followed by "4711".
                 string processAgentId = Process.GetCurrentProcess().Id.ToString();
             
-                LogProvider.Instance.WriteToLog($"[HOST] Create new service host", TraceLevel.Verbose);
+                LogProvider.Instance.WriteToLog("[HOST] Create new service host", TraceLevel.Verbose);
 
                 try
                 {
@@ -71,22 +69,22 @@ namespace com.sap.nw.nwbc.processagent
                     _host = new ServiceHost(_agentService);
                     _host.AddServiceEndpoint(typeof(IAgentService), ServiceUtil.AgentBinding(), serviceEndpointBaseAddress);
 
-                    _host.Opened += (e, t) =>
+                    _host.Opened += (sender, args) =>
                     {
-                        LogProvider.Instance.WriteToLog($"[HOST] Communication channel to service endpoint successfully opened ...", TraceLevel.Verbose);
+                        LogProvider.Instance.WriteToLog("[HOST] Communication channel to service endpoint successfully opened ...", TraceLevel.Verbose);
                     };
 
-                    _host.Closed += (e, t) =>
+                    _host.Closed += (sender, args) =>
                     {
-                        LogProvider.Instance.WriteToLog($"[HOST] Communication channel to service endpoint is closed ...", TraceLevel.Verbose);
+                        LogProvider.Instance.WriteToLog("[HOST] Communication channel to service endpoint is closed ...", TraceLevel.Verbose);
                     };
 
-                    _host.Faulted += (e, t) =>
+                    _host.Faulted += (sender, args) =>
                     {
-                        LogProvider.Instance.WriteToLog($"[HOST] Communication channel to service endpoint is closed ...", TraceLevel.Verbose);
+                        LogProvider.Instance.WriteToLog("[HOST] Communication channel to service endpoint is closed ...", TraceLevel.Verbose);
                     };
 
-                    LogProvider.Instance.WriteToLog($"[HOST] Open channel ... ", TraceLevel.Verbose);
+                    LogProvider.Instance.WriteToLog("[HOST] Open channel ... ", TraceLevel.Verbose);
                     // Open throws if the endpoint cannot be opened; the catch below handles it, so
                     // the constructor still completes and the window stays usable.
                     _host.Open();     
@@ -96,7 +94,7 @@ namespace com.sap.nw.nwbc.processagent
                     // Written straight into the window, without timestamp or newline, so the
                     // failure shows up in debug mode.
                     logBox.AppendText(ex.Message);
-                    LogException(ex, $"[HOST] Service Host creation failed");
+                    LogException(ex, "[HOST] Service Host creation failed");
                 }
             }
         }

@@ -114,8 +114,7 @@ namespace com.sap.nw.nwbc.processagent
         /// </summary>
         private void WriteToOutputWnd(string trace)
         {
-            DateTime now = DateTime.Now;
-            string text = "<" + now.ToString("HH:mm:ss.fff") + "> " + trace + "\n";
+            string text = "<" + DateTime.Now.ToString("HH:mm:ss.fff") + "> " + trace + "\n";
 
             // Calls from worker threads are marshalled to the UI thread; Invoke blocks the caller
             // until the text is appended, and the timestamp is taken again there.

@@ -169,8 +169,7 @@ namespace com.sap.nw.nwbc.processagent
 
                 // The jump list is refreshed only when the active process changes. Repeated
                 // activations of the same process send nothing.
-                var activeProc = _procRepository.ActiveProcess;
-                if (activeProc != procId)
+                if (_procRepository.ActiveProcess != procId)
                 {
                     WriteTrace("Nwbc process with ID " + procId + " activated");
                     _procRepository.ActiveProcess = procId;

@@ -38,8 +38,7 @@ namespace com.sap.nw.nwbc.processagent.utils
 
         public static int GetCurrentProcessId()
         {
-            Process me = Process.GetCurrentProcess();
-            return me.Id;
+            return Process.GetCurrentProcess().Id;
         }
 
         /// <summary>

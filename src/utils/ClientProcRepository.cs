@@ -258,12 +258,11 @@ namespace com.sap.nw.nwbc.processagent.utils
             // that is not registered leaves no process active.
             set
             {
-                var procId = value;
                 foreach (var process in _processDictionary.Values)
                 {
-                    process.IsActive = process.ProcessId == procId;
+                    process.IsActive = process.ProcessId == value;
                 }
-                LogProvider.WriteTrace(string.Format("New active process set in procHandler => {0}", procId));
+                LogProvider.WriteTrace(string.Format("New active process set in procHandler => {0}", value));
             }
         }
 
